@@ -31,7 +31,7 @@ namespace ObraDex_1_0_1
         public txHandler OnTx { get; set; }
         public infoHandlerProtocolVersion OnProtVersion { get; set; }
         public infoHandlerParamSetVersion OnParamVersion { get; set; }
-        public infoHandlerProtocolVersion OnDeviceId { get; set; }
+        public infoHandlerDeviceId OnDeviceId { get; set; }
 
         // Private variables
 
