@@ -11,9 +11,9 @@ namespace ObraDex_1_0_1
         public delegate void ErrorHandler(SimplSharpString errMsg);
         public delegate void MsgHandler(SimplSharpString statusMsg);
         public delegate void txHandler(SimplSharpString sendString);
-        public delegate void infoHandlerProtocolVersion(SimplSharpString sendString);
-        public delegate void infoHandlerParamSetVersion(SimplSharpString sendString);
-        public delegate void infoHandlerDeviceId(SimplSharpString sendString);
+        public delegate void infoHandlerProtocolVersion(SimplSharpString protocolVersion);
+        public delegate void infoHandlerParamSetVersion(SimplSharpString paramSetVersion);
+        public delegate void infoHandlerDeviceId(SimplSharpString deviceId);
         public delegate void gainHandler(ushort index, short level);
         public delegate void hpfHandler(ushort index, ushort state);
         public delegate void v48Handler(ushort index, ushort state);
