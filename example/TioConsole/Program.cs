@@ -93,7 +93,6 @@ namespace TioConsole
                     Console.WriteLine(COMMANDS);
                 }
             }
-            connection.Close();
         }
     }
 }
